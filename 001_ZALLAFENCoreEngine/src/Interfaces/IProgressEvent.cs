@@ -3,6 +3,7 @@ using ZALLAFEN.Core.Engine.EventObjects;
 namespace ZALLAFEN.Core.Engine.Interfaces
 {
     public delegate void UpdateDelegate(ProgressEventArgs e);
+    public delegate void CloseDelegate();
 
     public interface IProgressEvent
     {
