@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -85,10 +86,7 @@ namespace Tests
         {
             using (SqlServerStandIn server = Server())
             {
-                string[] files = new string[SegmentFiles.Length + 2];
-                SegmentFiles.CopyTo(files, 0);
-                files[files.Length - 2] = "Accounts.csv";
-                files[files.Length - 1] = "Account,Description,Account Type\n100/P1/PR1/4000/S,Unknown region,1\n200/P1/PR1/4000/N,Travel north,2\n";
+                string[] files = SegmentFiles.Concat(new[] { "Accounts.csv", "Account,Description,Account Type\n100/P1/PR1/4000/S,Unknown region,1\n200/P1/PR1/4000/N,Travel north,2\n" }).ToArray();
 
                 // The unknown region waits for Enter before the next row.
                 string output = TorveLix(server, "2\n\n3\n\n4\n\n5\n\n6\n\n1\n\n7\n\n\nX\n", files);

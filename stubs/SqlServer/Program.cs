@@ -379,7 +379,8 @@ namespace SqlServerStandIn
                 object[] row = new object[n];
                 reader.GetValues(row);
                 rows.Add(row);
-                for (int i = 0; i < n && rows.Count == 1; i++)
+                // Read on the first row, where an expression's type is that of its value.
+                for (int i = 0; rows.Count == 1 && i < n; i++)
                 {
                     declared[i] = reader.GetDataTypeName(i).ToLowerInvariant();
                 }
