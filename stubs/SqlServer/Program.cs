@@ -275,6 +275,10 @@ namespace SqlServerStandIn
                 return (type == 0xE7 || type == 0xEF ? Encoding.Unicode : Encoding.Latin1).GetString(data.ToArray());
             }
             // The nullable fixed-size types: max length, then the value's length (0 for NULL).
+            if (type != 0x26 && type != 0x68 && type != 0x6D && type != 0x6F)
+            {
+                throw new NotSupportedException("Parameter type 0x" + type.ToString("X2") + " is not supported.");
+            }
             int size = m[p + 1];
             int at = p + 2;
             p = at + size;
@@ -290,12 +294,10 @@ namespace SqlServerStandIn
                     return m[at] != 0 ? 1L : 0L;
                 case 0x6D: // FLTN
                     return size == 4 ? BitConverter.ToSingle(m, at) : BitConverter.ToDouble(m, at);
-                case 0x6F: // DATETIMN: days since 1900, then minutes (small) or 1/300 seconds
+                default: // DATETIMN: days since 1900, then minutes (small) or 1/300 seconds
                     DateTime date = size == 4 ? Epoch.AddDays(BitConverter.ToUInt16(m, at)).AddMinutes(BitConverter.ToUInt16(m, at + 2))
                                               : Epoch.AddDays(BitConverter.ToInt32(m, at)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(m, at + 4) / 0.3));
                     return date.ToString(DateFormat, CultureInfo.InvariantCulture);
-                default:
-                    throw new NotSupportedException("Parameter type 0x" + type.ToString("X2") + " is not supported.");
             }
         }
 
