@@ -13,16 +13,24 @@ namespace Tests
     /// </summary>
     public class ReminderServiceTests
     {
+        /// <summary>
+        /// The appSettings or connectionStrings entry of that key or name.
+        /// </summary>
+        static XElement Entry(XDocument config, string key)
+        {
+            return config.Descendants("add").Single(e => (string)e.Attribute("key") == key || (string)e.Attribute("name") == key);
+        }
+
         static void Set(XDocument config, string key, string attribute, string value)
         {
-            config.Descendants("add").Single(e => (string)e.Attribute("key") == key || (string)e.Attribute("name") == key).SetAttributeValue(attribute, value);
+            Entry(config, key).SetAttributeValue(attribute, value);
         }
 
         static string LastExecDate(string configFile)
         {
             try
             {
-                return (string)XDocument.Load(configFile).Descendants("add").Single(e => (string)e.Attribute("key") == "lastexecdate").Attribute("value");
+                return (string)Entry(XDocument.Load(configFile), "lastexecdate").Attribute("value");
             }
             catch (Exception)
             {
