@@ -44,13 +44,16 @@ namespace Tests
             using (SqlServerStandIn server = new SqlServerStandIn("DALDARA_Data=" + Path.Combine(Suite.Root, "003_ReminderService", "sql", "DALDARA_Data.sql")))
             {
                 string data = server.ConnectionString("DALDARA_Data");
-                string application = "4F31B599-002E-4AC4-B523-BC1D7F1B2973", user = Guid.NewGuid().ToString();
+                string application = "4F31B599-002E-4AC4-B523-BC1D7F1B2973", user = Guid.NewGuid().ToString(), noAddress = Guid.NewGuid().ToString();
                 Suite.Execute(data, "INSERT INTO aspnet_Users (ApplicationId, UserId, UserName) VALUES (@p0, @p1, @p2)", application, user, "alice");
                 Suite.Execute(data, "INSERT INTO aspnet_Membership (ApplicationId, UserId, Email, Comment) VALUES (@p0, @p1, @p2, @p3)", application, user, "alice@finance.example", "Alice");
+                Suite.Execute(data, "INSERT INTO aspnet_Users (ApplicationId, UserId, UserName) VALUES (@p0, @p1, @p2)", application, noAddress, "bob");
+                Suite.Execute(data, "INSERT INTO aspnet_Membership (ApplicationId, UserId, Email, Comment) VALUES (@p0, @p1, @p2, @p3)", application, noAddress, "", "Bob");
                 Suite.Execute(data, "INSERT INTO PaymentRequest (Name) VALUES (@p0)", "Acme Supplies");
                 const string task = "INSERT INTO Tasks (UserId, Status, AssignDate, DocumentId, DocumentType) VALUES (@p0, @p1, @p2, @p3, @p4)";
                 Suite.Execute(data, task, user, "1", DateTime.Today.AddDays(-10), 1, 1);
                 Suite.Execute(data, task, user, "1", DateTime.Today.AddDays(-12), 12, 2);
+                Suite.Execute(data, task, noAddress, "1", DateTime.Today.AddDays(-10), 13, 2);
 
                 string folder = Suite.TempFolder(), uploads = Directory.CreateDirectory(Path.Combine(folder, "Uploads")).FullName, eventLog = Path.Combine(folder, "EventLog");
                 string listed = Path.Combine(uploads, "listed.pdf"), unlisted = Path.Combine(uploads, "unlisted.pdf");
@@ -89,8 +92,10 @@ namespace Tests
                     Assert.False(File.Exists(unlisted));
                     string events = string.Join("\n", Directory.GetFiles(eventLog, "*", SearchOption.AllDirectories).Select(File.ReadAllText));
                     Assert.Contains("Cleanup process complete.", events);
-                    // Mono has no IIS pickup delivery: the error shows the message reached Send.
-                    Assert.Contains("Check Outstanding Error - IIS delivery is not supported", events);
+                    // Mono has no IIS pickup delivery: the error shows the message reached Send,
+                    // and bob's empty address does not stop alice's reminder.
+                    Assert.Contains("Unable to send reminder to alice - IIS delivery is not supported", events);
+                    Assert.Contains("Unable to send reminder to bob", events);
                     Assert.Contains("Oustanding Check Complete.", events);
                 }
                 finally

@@ -73,7 +73,8 @@ namespace ReminderService
                     // update the last execution date as today and restart the timer
                     config.AppSettings.Settings["lastexecdate"].Value = System.DateTime.Now.ToShortDateString();
                     // Persisting the date is what makes MatchCnt zero for the rest of today; if
-                    // Save throws, the catch below runs and the timer is left disabled.
+                    // Save throws, the catch below restarts the timer and the date set above still
+                    // holds in memory, so the task runs again tomorrow and not today.
                     config.Save();
                     timer.Enabled = true;
                 }
@@ -81,6 +82,7 @@ namespace ReminderService
             catch (Exception ex)
             {
                 writeToEventLog("Error Running Task Reminder Service - " + ex.Message, EventLogEntryType.Error);
+                timer.Enabled = true;
             }
         }
         
@@ -274,6 +276,8 @@ namespace ReminderService
                     // buildUserEmails.
                     if (emailTable.Contains(key))
                     {
+                        try
+                        {
                         // send email to this id
                         MailAddress to = new MailAddress( emailTable[key].ToString() , emailNameTable[key].ToString());
                         MailMessage message = new MailMessage(from, to);
@@ -288,9 +292,14 @@ namespace ReminderService
                         tmp += "<br/><br/>Please go to <a href='http://finance.example/WebSite'>DALDARA Finance</a> to complete these tasks";
                          tmp += "<br/><br/>Thank You<br/>DALDARA Finance";
                          message.Body = "<p>" + tmp + "</p>";
-                         // A failed send throws to the outer catch, so users later in the
-                         // enumeration get no email on that run.
+                         // Per-user catch so one bad address or failed send does not stop the
+                         // reminders to the rest.
                          smtpClient.Send(message);
+                        }
+                        catch (Exception ex)
+                        {
+                            writeToEventLog("Unable to send reminder to " + key + " - " + ex.Message, EventLogEntryType.Warning);
+                        }
                     }
                 }
             }
