@@ -45,10 +45,12 @@ namespace Tests
             {
                 string data = server.ConnectionString("DALDARA_Data");
                 string application = "4F31B599-002E-4AC4-B523-BC1D7F1B2973", user = Guid.NewGuid().ToString(), noAddress = Guid.NewGuid().ToString();
-                Suite.Execute(data, "INSERT INTO aspnet_Users (ApplicationId, UserId, UserName) VALUES (@p0, @p1, @p2)", application, user, "alice");
-                Suite.Execute(data, "INSERT INTO aspnet_Membership (ApplicationId, UserId, Email, Comment) VALUES (@p0, @p1, @p2, @p3)", application, user, "alice@finance.example", "Alice");
-                Suite.Execute(data, "INSERT INTO aspnet_Users (ApplicationId, UserId, UserName) VALUES (@p0, @p1, @p2)", application, noAddress, "bob");
-                Suite.Execute(data, "INSERT INTO aspnet_Membership (ApplicationId, UserId, Email, Comment) VALUES (@p0, @p1, @p2, @p3)", application, noAddress, "", "Bob");
+                const string userRow = "INSERT INTO aspnet_Users (ApplicationId, UserId, UserName) VALUES (@p0, @p1, @p2)";
+                const string membership = "INSERT INTO aspnet_Membership (ApplicationId, UserId, Email, Comment) VALUES (@p0, @p1, @p2, @p3)";
+                Suite.Execute(data, userRow, application, user, "alice");
+                Suite.Execute(data, membership, application, user, "alice@finance.example", "Alice");
+                Suite.Execute(data, userRow, application, noAddress, "bob");
+                Suite.Execute(data, membership, application, noAddress, "", "Bob");
                 Suite.Execute(data, "INSERT INTO PaymentRequest (Name) VALUES (@p0)", "Acme Supplies");
                 const string task = "INSERT INTO Tasks (UserId, Status, AssignDate, DocumentId, DocumentType) VALUES (@p0, @p1, @p2, @p3, @p4)";
                 Suite.Execute(data, task, user, "1", DateTime.Today.AddDays(-10), 1, 1);
