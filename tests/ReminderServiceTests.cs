@@ -41,7 +41,7 @@ namespace Tests
         [Fact]
         public void TheDailyRunDeletesUnlistedUploadsAndMailsOutstandingTasks()
         {
-            using (SqlServerStandIn server = new SqlServerStandIn("DALDARA_Data=" + Path.Combine(Suite.Root, "003_ReminderService", "sql", "DALDARA_Data.sql")))
+            using (SqlServerStandIn server = new SqlServerStandIn("DALDARA_Data=" + Path.Combine(Suite.Root, "ReminderService", "sql", "DALDARA_Data.sql")))
             {
                 string data = server.ConnectionString("DALDARA_Data");
                 string application = "4F31B599-002E-4AC4-B523-BC1D7F1B2973", user = Guid.NewGuid().ToString(), noAddress = Guid.NewGuid().ToString();
@@ -68,9 +68,9 @@ namespace Tests
                 {
                     Thread.Sleep((61 - DateTime.Now.Second) * 1000);
                 }
-                File.Copy(Suite.Built("003_ReminderService", "net48", "ReminderService.exe"), Path.Combine(folder, "ReminderService.exe"));
+                File.Copy(Suite.Built("ReminderService", "net48", "ReminderService.exe"), Path.Combine(folder, "ReminderService.exe"));
                 string configFile = Path.Combine(folder, "ReminderService.exe.config");
-                XDocument config = XDocument.Load(Suite.Built("003_ReminderService", "net48", "ReminderService.exe.config"));
+                XDocument config = XDocument.Load(Suite.Built("ReminderService", "net48", "ReminderService.exe.config"));
                 Set(config, "exectime", "value", DateTime.Now.ToString("HH:mm"));
                 Set(config, "lastexecdate", "value", DateTime.Today.AddDays(-1).ToShortDateString());
                 Set(config, "TempUploadPath", "value", uploads);

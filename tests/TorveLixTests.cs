@@ -10,7 +10,7 @@ namespace Tests
     /// </summary>
     public class TorveLixTests
     {
-        static readonly string Schema = Path.Combine(Suite.Root, "002_TorveLix", "sql", "Pastel.sql");
+        static readonly string Schema = Path.Combine(Suite.Root, "TorveLix", "sql", "Pastel.sql");
 
         static readonly string[] SegmentFiles =
         {
@@ -42,7 +42,7 @@ namespace Tests
             {
                 File.WriteAllText(Path.Combine(folder, files[i]), files[i + 1]);
             }
-            return Suite.Run("mono", Suite.Built("002_TorveLix", "net48", "TorveLix.exe"), folder, input);
+            return Suite.Run("mono", Suite.Built("TorveLix", "net48", "TorveLix.exe"), folder, input);
         }
 
         [Fact]
