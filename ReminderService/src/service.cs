@@ -217,9 +217,9 @@ namespace ReminderService
                 Hashtable userPendingTasksTable = new Hashtable();   // for creating email
 
                 // prepare dataset
-                SqlDataAdapter tmpDataTable = new SqlDataAdapter(dCmd);
+                SqlDataAdapter tasksAdapter = new SqlDataAdapter(dCmd);
                 DataSet tasksDataset = new DataSet();
-                tmpDataTable.Fill(tasksDataset);
+                tasksAdapter.Fill(tasksDataset);
                 for (int i = 0; i < tasksDataset.Tables[0].Rows.Count; i++)
                 {
                     DataRow dr = tasksDataset.Tables[0].Rows[i];
@@ -231,9 +231,9 @@ namespace ReminderService
                         SqlCommand payCmd = new SqlCommand("GetPaymentReqPayee", conn);
                         payCmd.CommandType = CommandType.StoredProcedure;
                         payCmd.Parameters.Add("@PayReqId", SqlDbType.Int).Value = Convert.ToInt32(dr["DocumentId"]);
-                        SqlDataAdapter payDataTable = new SqlDataAdapter(payCmd);
+                        SqlDataAdapter payAdapter = new SqlDataAdapter(payCmd);
                         DataSet payDataset = new DataSet();
-                        payDataTable.Fill(payDataset);
+                        payAdapter.Fill(payDataset);
                         if (payDataset.Tables[0].Rows.Count > 0)
                         {
                             strHTML += Convert.ToString(payDataset.Tables[0].Rows[0]["Name"]); 
