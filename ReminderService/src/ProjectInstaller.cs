@@ -42,7 +42,6 @@ namespace ReminderService
 
         #region Component Designer generated code
 
-        #region Windows Form Designer generated code
         /// <summary> 
         /// Required method for Designer support - do not modify 
         /// the contents of this method with the code editor.
@@ -72,8 +71,6 @@ namespace ReminderService
             this.serviceInstaller});
 
         }
-        #endregion
-
         #endregion
 
         #endregion
