@@ -17,7 +17,7 @@ namespace Tests
     static class Suite
     {
         // This assembly lies in ROOT/tests/bin/CONFIGURATION/net48.
-        static readonly DirectoryInfo Output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        static readonly DirectoryInfo Output = new DirectoryInfo(Path.GetDirectoryName(typeof(Suite).Assembly.Location));
         public static readonly string Root = Output.Parent.Parent.Parent.Parent.FullName;
 
         public static string Built(string project, string framework, string file)
